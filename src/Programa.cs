@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 internal static class Programa
 {
-    const string Base = "https://jogo.example/atualizacoes";              // manifesto + setup
+    static readonly string Base = Environment.GetEnvironmentVariable("ATUALIZACOES") ?? "https://jogo.example/atualizacoes"; // manifesto + setup
 
     static readonly string Raiz = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "STFU");
