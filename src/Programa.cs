@@ -255,7 +255,8 @@ internal static class Programa
             }
 
             if (Directory.Exists(DirApp)) Directory.Move(DirApp, velho);
-            Directory.Move(novo, DirApp);
+            try { Directory.Move(novo, DirApp); }
+            catch { if (Directory.Exists(velho)) Directory.Move(velho, DirApp); throw; } // devolve a velha
             if (Directory.Exists(velho))
             {
                 try { Directory.Delete(velho, true); } catch { }
